@@ -1,40 +1,39 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Zenrorix.Tools.Command;
-using Microsoft.VisualC;
 using Commands;
 internal partial class Module
 {
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
     public static extern unsafe uint strlen(sbyte* p0);
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
     public static extern unsafe void* AllocateMemory(uint p0);
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
     public static extern unsafe void FreeMemory(void* p0);
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
     public static extern unsafe void* @new(uint p0);
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
     public static extern unsafe char* wcscpy(char* p0, char* p1);
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
     public static extern unsafe uint wcslen(char* p0);
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
     public static extern unsafe void delete(void* p0);
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
+    [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
     public static extern unsafe int ExchangePointer(void* p0, uint p1, void* p2);
 
@@ -157,6 +156,37 @@ internal partial class Module
     public static unsafe void PushBack(bo* vector, void** item)
     {
         co(vector, (void**)(*(int*)((byte*)vector + 16)), 1, item);
+    }
+
+    /// <summary>
+    /// Inserts count copies of *item at where. Reallocate may move the buffer, so the position is
+    /// kept as an index; the tail moves up by count before end is moved on.
+    /// </summary>
+    public static unsafe void co(bo* vector, void** where, int count, void** item)
+    {
+        byte* self = (byte*)vector;
+        int start = *(int*)(self + 12);
+        int index = 0;
+        int size = 0;
+        if (start != 0)
+        {
+            index = ((int)where - start) >> 2;
+            size = (*(int*)(self + 16) - start) >> 2;
+        }
+        int value = (int)(*item);
+        Reallocate(vector, size + count);
+        int* first = (int*)(*(int*)(self + 12)) + index;
+        int* last = (int*)(*(int*)(self + 16));
+        while (last != first)
+        {
+            last--;
+            last[count] = *last;
+        }
+        for (int i = 0; i < count; i++)
+        {
+            first[i] = value;
+        }
+        *(int*)(self + 16) = *(int*)(self + 16) + count * 4;
     }
 
     /// <summary>
@@ -286,17 +316,14 @@ internal partial class Module
     }
 }
 #region boxed defintions
-[RequiredAttribute(typeof(__boxed_System_Boolean))]
 internal class __boxed_System_Boolean
 {
     public bool dh;
 }
-[RequiredAttribute(typeof(__boxed_System_Int32))]
 internal class __boxed_System_Int32
 {
     public int di;
 }
-[RequiredAttribute(typeof(__boxed_System_Double))]
 internal class __boxed_System_Double
 {
     public double dj;
