@@ -1,14 +1,8 @@
-using Commands;
 using Xunit;
 
 // The vector rules behind argument packing; memory comes from the stand-in tunnel
 public unsafe class ModuleTests
 {
-    static ModuleTests()
-    {
-        new CommandManager();
-    }
-
     private static bo NewVector()
     {
         bo vector = new bo();
