@@ -69,7 +69,7 @@ void FreeMemory(void* memory)
 void* new(uint32_t size) { return AllocateMemory(size); }
 void delete(void* memory) { FreeMemory(memory); }
 
-static uint32_t byte_length(const char* s)
+uint32_t strlen(const char* s)
 {
     uint32_t n = 0;
     while (s[n])
@@ -77,7 +77,8 @@ static uint32_t byte_length(const char* s)
     return n;
 }
 
-static uint32_t wide_length(const uint16_t* s)
+/* 16-bit chars, as C#'s char; Linux's wchar_t is 32-bit */
+uint32_t wcslen(const uint16_t* s)
 {
     uint32_t n = 0;
     while (s[n])
@@ -85,7 +86,7 @@ static uint32_t wide_length(const uint16_t* s)
     return n;
 }
 
-static uint16_t* wide_copy(uint16_t* target, const uint16_t* source)
+uint16_t* wcscpy(uint16_t* target, const uint16_t* source)
 {
     uint32_t i = 0;
     do
@@ -93,10 +94,6 @@ static uint16_t* wide_copy(uint16_t* target, const uint16_t* source)
     while (source[i++]);
     return target;
 }
-
-uint32_t strlen(const char* s) { return byte_length(s); }
-uint32_t wcslen(const uint16_t* s) { return wide_length(s); }
-uint16_t* wcscpy(uint16_t* target, const uint16_t* source) { return wide_copy(target, source); }
 
 int ExchangePointer(void* pointer, unsigned slot, void** previous)
 {

@@ -21,15 +21,6 @@ public unsafe class ModuleTests
         return items;
     }
 
-    private static void PushAll(bo* vector, int count)
-    {
-        for (int i = 1; i <= count; i++)
-        {
-            void* item = (void*)i;
-            Module.PushBack(vector, &item);
-        }
-    }
-
     [Fact]
     public void ReallocateKeepsWholeBlocks()
     {
@@ -55,7 +46,11 @@ public unsafe class ModuleTests
         bo vector = NewVector();
         bo* v = &vector;
 
-        PushAll(v, 20);
+        for (int i = 1; i <= 20; i++)
+        {
+            void* item = (void*)i;
+            Module.PushBack(v, &item);
+        }
         Assert.Equal(24, Field(v, 8));
         Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20 }, Items(v));
 
