@@ -108,11 +108,11 @@ namespace Commands
             *(int*)(self + 112) = com.m_Mouse.X;
             *(int*)(self + 116) = com.m_Mouse.Y;
             *(int*)(self + 120) = com.m_Mouse.Flags;
-            PackArguments(com.m_vecInArgs, (bo*)(self + 92));
+            PackArguments(com.m_vecInArgs, (ArgumentVector*)(self + 92));
 
             bool result = Kernel.Send(&command);
 
-            ReadArguments((bo*)(self + 72), com.AddOutArg);
+            ReadArguments((ArgumentVector*)(self + 72), com.AddOutArg);
             com.SetErrorCode(*(int*)(self + 68));
             Module.ReleaseArguments(&command);
             Kernel.ClearCommandOutArgs(&command);
@@ -132,13 +132,13 @@ namespace Commands
             com.m_Mouse.X = *(int*)(self + 112);
             com.m_Mouse.Y = *(int*)(self + 116);
             com.m_Mouse.Flags = *(int*)(self + 120);
-            ReadArguments((bo*)(self + 92), com.AddInArg);
+            ReadArguments((ArgumentVector*)(self + 92), com.AddInArg);
 
             bool result = g_pfInfoCb(com);
 
             if (bClear)
                 Kernel.ClearCommandOutArgs(command);
-            PackArguments(com.m_vecOutArgs, (bo*)(self + 72));
+            PackArguments(com.m_vecOutArgs, (ArgumentVector*)(self + 72));
             *(int*)(self + 68) = com.GetErrorCode();
             return result;
         }
@@ -163,7 +163,7 @@ namespace Commands
         }
 
         // Packs each argument into a DataStruct at the end of the vector
-        private static unsafe void PackArguments(ArrayList args, bo* vector)
+        private static unsafe void PackArguments(ArrayList args, ArgumentVector* vector)
         {
             foreach (Object arg in args)
             {
@@ -200,7 +200,7 @@ namespace Commands
         }
 
         // Hands each argument of the vector, read back as an object, to add
-        private static unsafe void ReadArguments(bo* vector, Action<Object> add)
+        private static unsafe void ReadArguments(ArgumentVector* vector, Action<Object> add)
         {
             int* current = (int*)(*(int*)((byte*)vector + 12));
             int* end = (int*)(*(int*)((byte*)vector + 16));

@@ -153,16 +153,16 @@ internal partial class Module
     /// Vector layout used here: +4 block size, +8 capacity in elements, +12 start, +16 end. The
     /// item goes in at the end position.
     /// </summary>
-    public static unsafe void PushBack(bo* vector, void** item)
+    public static unsafe void PushBack(ArgumentVector* vector, void** item)
     {
-        co(vector, (void**)(*(int*)((byte*)vector + 16)), 1, item);
+        Insert(vector, (void**)(*(int*)((byte*)vector + 16)), 1, item);
     }
 
     /// <summary>
     /// Inserts count copies of *item at where. Reallocate may move the buffer, so the position is
     /// kept as an index; the tail moves up by count before end is moved on.
     /// </summary>
-    public static unsafe void co(bo* vector, void** where, int count, void** item)
+    public static unsafe void Insert(ArgumentVector* vector, void** where, int count, void** item)
     {
         byte* self = (byte*)vector;
         int start = *(int*)(self + 12);
@@ -193,7 +193,7 @@ internal partial class Module
     /// Removed count is the byte span divided by 4. The tail is shifted down before end is reduced,
     /// so Reallocate sees the new count.
     /// </summary>
-    public static unsafe void Erase(bo* vector, void** first, void** last)
+    public static unsafe void Erase(ArgumentVector* vector, void** first, void** last)
     {
         int removed = (int)(((int)last - (int)first) >> 2);
         if (removed > 0)
@@ -230,7 +230,7 @@ internal partial class Module
     /// count of 0 frees storage and leaves start null. Only the current count of elements is
     /// copied.
     /// </summary>
-    public static unsafe void Reallocate(bo* vector, int newCount)
+    public static unsafe void Reallocate(ArgumentVector* vector, int newCount)
     {
         byte* self = (byte*)vector;
         int start = *(int*)(self + 12);
@@ -295,7 +295,7 @@ internal partial class Module
             Module.delete(arg);
             current++;
         }
-        bo* args = (bo*)(self + 92);
+        ArgumentVector* args = (ArgumentVector*)(self + 92);
 
         Erase(args, (void**)(*(int*)((byte*)args + 12)), (void**)(*(int*)((byte*)args + 16)));
     }

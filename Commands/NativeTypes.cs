@@ -17,6 +17,6 @@ internal struct DataStruct
 
 // Vector of DataStruct pointers: +4 block size, +8 capacity in elements, +12 start, +16 end
 [StructLayout(LayoutKind.Sequential, Size = 20)]
-internal struct bo
+internal struct ArgumentVector
 {
 }

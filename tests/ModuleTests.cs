@@ -3,16 +3,16 @@ using Xunit;
 // The vector rules behind argument packing; memory comes from the stand-in tunnel
 public unsafe class ModuleTests
 {
-    private static bo NewVector()
+    private static ArgumentVector NewVector()
     {
-        bo vector = new bo();
+        ArgumentVector vector = new ArgumentVector();
         *(int*)((byte*)&vector + 4) = 8;
         return vector;
     }
 
-    private static int Field(bo* vector, int offset) => *(int*)((byte*)vector + offset);
+    private static int Field(ArgumentVector* vector, int offset) => *(int*)((byte*)vector + offset);
 
-    private static int[] Items(bo* vector)
+    private static int[] Items(ArgumentVector* vector)
     {
         int count = (Field(vector, 16) - Field(vector, 12)) >> 2;
         int[] items = new int[count];
@@ -24,8 +24,8 @@ public unsafe class ModuleTests
     [Fact]
     public void ReallocateKeepsWholeBlocks()
     {
-        bo vector = NewVector();
-        bo* v = &vector;
+        ArgumentVector vector = NewVector();
+        ArgumentVector* v = &vector;
 
         Module.Reallocate(v, 10);
         Assert.Equal(16, Field(v, 8));
@@ -43,8 +43,8 @@ public unsafe class ModuleTests
     [Fact]
     public void PushBackAcrossGrowthAndEraseFromTheMiddleKeepOrder()
     {
-        bo vector = NewVector();
-        bo* v = &vector;
+        ArgumentVector vector = NewVector();
+        ArgumentVector* v = &vector;
 
         for (int i = 1; i <= 20; i++)
         {
