@@ -7,35 +7,35 @@ internal partial class Module
 
     [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
-    public static extern unsafe uint strlen(sbyte* p0);
+    public static extern unsafe uint strlen(sbyte* str);
 
     [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
-    public static extern unsafe void* AllocateMemory(uint p0);
+    public static extern unsafe void* AllocateMemory(uint size);
 
     [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
-    public static extern unsafe void FreeMemory(void* p0);
+    public static extern unsafe void FreeMemory(void* memory);
 
     [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
-    public static extern unsafe void* @new(uint p0);
+    public static extern unsafe void* @new(uint size);
 
     [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
-    public static extern unsafe char* wcscpy(char* p0, char* p1);
+    public static extern unsafe char* wcscpy(char* target, char* source);
 
     [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
-    public static extern unsafe uint wcslen(char* p0);
+    public static extern unsafe uint wcslen(char* str);
 
     [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
-    public static extern unsafe void delete(void* p0);
+    public static extern unsafe void delete(void* memory);
 
     [DllImport("CTunnel.dll")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute()]
-    public static extern unsafe int ExchangePointer(void* p0, uint p1, void* p2);
+    public static extern unsafe int ExchangePointer(void* pointer, uint slot, void* previous);
 
     public unsafe static DataStruct* BOOL_ARG([MarshalAs(UnmanagedType.U1)] bool V)
     {
