@@ -241,7 +241,6 @@ namespace Commands
             int i = 0;
             if (s1.Length > 0)
                 for (; i < 500; i++) {
-                    Char c = s1[i];
                     str[i] = (sbyte)s1[i];
                     if (i + 1 >= s1.Length)
                         break;

@@ -1,6 +1,4 @@
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Zenrorix.Tools.Command;
 using Commands;
 internal partial class Module
 {
@@ -195,7 +193,7 @@ internal partial class Module
     /// </summary>
     public static unsafe void Erase(ArgumentVector* vector, void** first, void** last)
     {
-        int removed = (int)(((int)last - (int)first) >> 2);
+        int removed = ((int)last - (int)first) >> 2;
         if (removed > 0)
         {
             byte* self = (byte*)vector;
@@ -303,8 +301,7 @@ internal partial class Module
     [return: MarshalAs(UnmanagedType.U1)]
     public static unsafe bool ReceiveKernelCommand(IcCommand* command, [MarshalAs(UnmanagedType.U1)]bool bClear)
     {
-        bool result = CommandManager.RecieveKernelCommand(command, bClear);
-        return result;
+        return CommandManager.RecieveKernelCommand(command, bClear);
     }
     public static unsafe void WriteToFile(char* word)
     {
@@ -315,7 +312,7 @@ internal partial class Module
         CommandManager.Translate(key, word);
     }
 }
-#region boxed defintions
+#region boxed definitions
 internal class __boxed_System_Boolean
 {
     public bool dh;
