@@ -315,14 +315,14 @@ internal partial class Module
 #region boxed definitions
 internal class __boxed_System_Boolean
 {
-    public bool dh;
+    public bool Value;
 }
 internal class __boxed_System_Int32
 {
-    public int di;
+    public int Value;
 }
 internal class __boxed_System_Double
 {
-    public double dj;
+    public double Value;
 }
 #endregion
